@@ -4,7 +4,6 @@ using UnityEngine;
 using On;
 using System.Security.Permissions;
 using System.Security;
-using RWCustom;
 using System;
 using static DebugTrackerVisualizer;
 using static UtilityComparer;
