@@ -544,13 +544,13 @@ public class DebugVisualizer : BaseUnityPlugin
             }
 
             // A fixed diagnostic key that is not configurable through Options. It logs the layer's
-            // last index (Count - 1) next to the selection.
+            // object count next to the selection.
             if (Input.GetKey("7"))
             {
                 if (!keyBlock[7])
                 {
                     keyBlock[7] = true;
-                    Debug.Log("[DebugVisualizer] - Physical object count: " + (self.physicalObjects[layernum].Count - 1).ToString() + "; current creaturenum: " + layernum.ToString() + ">" + creaturenum.ToString());
+                    Debug.Log("[DebugVisualizer] - Physical object count: " + self.physicalObjects[layernum].Count.ToString() + "; current creaturenum: " + layernum.ToString() + ">" + creaturenum.ToString());
                 }
             }
             else if (keyBlock[7])
