@@ -28,7 +28,6 @@ namespace Menu.Remix.MixedUI
 
     public class OpTab(OptionInterface owner, string name)
     {
-        public readonly string name = name;
         public readonly List<UIelement> items = new();
 
         public void AddItems(params UIelement[] elements) => items.AddRange(elements);
