@@ -139,7 +139,8 @@ public class Host
     /// <summary>The creature goes on through a pipe to the same layer of the other room.</summary>
     void Leave(Creature creature)
     {
-        int layer = Array.FindIndex(creature.room.physicalObjects, objects => objects.Remove(creature));
+        int layer = Array.FindIndex(creature.room.physicalObjects, objects => objects.Contains(creature));
+        creature.room.physicalObjects[layer].Remove(creature);
         creature.room = rooms.First(r => r != creature.room);
         creature.room.physicalObjects[layer].Add(creature);
     }

@@ -37,7 +37,7 @@ namespace IL
 
         public void Add(ILContext.Manipulator manipulator)
         {
-            var module = ModuleDefinition.ReadModule(original.Module.FullyQualifiedName);
+            using var module = ModuleDefinition.ReadModule(original.Module.FullyQualifiedName);
             var context = new ILContext(module.GetType(original.DeclaringType.FullName).Methods.Single(m => m.Name == original.Name));
             foreach (var manipulate in manipulators.Append(manipulator))
             {
