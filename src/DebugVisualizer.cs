@@ -598,7 +598,7 @@ public class DebugVisualizer : BaseUnityPlugin
                     }
                 }
             }
-            while (!((creaturenum < room.game.cameras[0].room.physicalObjects[layernum].Count && room.game.cameras[0].room.physicalObjects[layernum][creaturenum] is Creature && (room.game.cameras[0].room.physicalObjects[layernum][creaturenum] as Creature).abstractCreature.abstractAI != null && (room.game.cameras[0].room.physicalObjects[layernum][creaturenum] as Creature).abstractCreature.abstractAI.RealAI != null) || (spec != null && !(room.game.cameras[0].room.physicalObjects[layernum][creaturenum] == spec))));
+            while (!((creaturenum < room.game.cameras[0].room.physicalObjects[layernum].Count && room.game.cameras[0].room.physicalObjects[layernum][creaturenum] is Creature && (room.game.cameras[0].room.physicalObjects[layernum][creaturenum] as Creature).abstractCreature.abstractAI != null && (room.game.cameras[0].room.physicalObjects[layernum][creaturenum] as Creature).abstractCreature.abstractAI.RealAI != null && (spec == null || room.game.cameras[0].room.physicalObjects[layernum][creaturenum] == spec))));
             Debug.Log("[DebugVisualizer] - Visualizer switched from " + prev1 + ">" + prev2 + " to " + layernum.ToString() + ">" + creaturenum.ToString() + " (" + (room.game.cameras[0].room.physicalObjects[layernum][creaturenum] as Creature).Template.name + ")");
 
             lastcreaturenum = layernum.ToString() + ">" + creaturenum.ToString();

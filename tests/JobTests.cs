@@ -182,6 +182,15 @@ public class JobTests
         Assert.Matches(@"^Screen: Eel \(vision: \d+ of 60 tiles seen; tracker: 8 sprites, 0 labels\);", Screen(printed));
 
         Assert.Equal("Screen: nothing drawn; utility visualizers: 0", Screen(Play("camera B")));
+
+        // The game moves the selected Eel to layer 1.
+        Play("camera A");
+        var eel = host.rooms[0].physicalObjects[2].Single();
+        host.rooms[0].physicalObjects[2].Remove(eel);
+        host.rooms[0].physicalObjects[1].Add(eel);
+        printed = Play("");
+        Assert.Contains("to 1>2 (Eel)", printed);
+        Assert.DoesNotContain("Exception", printed);
     }
 
     [Fact]
