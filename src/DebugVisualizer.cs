@@ -424,9 +424,8 @@ public class DebugVisualizer : BaseUnityPlugin
                         creaturenum++;
                     }
                     ClearAllSprites(condemCrit);
-                    // Assumes the slot at layernum>creaturenum holds a Creature. If it does not,
-                    // the name lookup here throws.
-                    Debug.Log("[DebugVisualizer] - New mode: " + (mode ? "all" : "specific; selected creature:" + layernum.ToString() + ">" + creaturenum.ToString() + " (" + (self.game.cameras[0].room.physicalObjects[layernum][creaturenum] as Creature).Template.name + ")"));
+                    // condemCrit is null when the room has no AI creature to select.
+                    Debug.Log("[DebugVisualizer] - New mode: " + (mode ? "all" : "specific; selected creature:" + layernum.ToString() + ">" + creaturenum.ToString() + " (" + (condemCrit?.Template.name ?? "none") + ")"));
                 }
             }
             else if (keyBlock[0])

@@ -136,6 +136,10 @@ public class JobTests
         printed = Play("0");
         Assert.Contains("New mode: specific; selected creature:1>0 (Lizard)", printed);
         Assert.Equal("Screen: Lizard (tracker: 8 sprites, 0 labels); utility visualizers: 0", Screen(printed));
+
+        printed = Play("1", "", "camera B", "0", "", "0");
+        Assert.Contains("New mode: specific; selected creature:1>2 (none)", printed);
+        Assert.DoesNotContain("Exception", printed);
     }
 
     [Fact]
