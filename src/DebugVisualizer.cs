@@ -126,9 +126,19 @@ public class DebugVisualizer : BaseUnityPlugin
         return false;
     }
 
+    /// <summary>
+    /// True when an earlier module's AI is no longer its creature's AI, or belongs to an earlier game
+    /// than the new module's AI. The constructor hooks drop such modules, so the lists keep only live ones.
+    /// </summary>
+    private static bool Outlived(ArtificialIntelligence old, ArtificialIntelligence AI)
+    {
+        return old.creature.abstractAI.RealAI != old || old.creature.world.game != AI.creature.world.game;
+    }
+
     private void Tracker_ctor(On.Tracker.orig_ctor orig, Tracker self, ArtificialIntelligence AI, int seeAroundCorners, int maxTrackedCreatures, int framesToRememberCreatures, float ghostSpeed, int ghostPush, int ghostPushSpeed, int ghostDismissalRange, bool useTrackedCreatures)
     {
         orig.Invoke(self, AI, seeAroundCorners, maxTrackedCreatures, framesToRememberCreatures, ghostSpeed, ghostPush, ghostPushSpeed, ghostDismissalRange, useTrackedCreatures);
+        listOfTrackers.RemoveAll(t => Outlived(t.AI, AI));
         listOfTrackers.Add(self);
     }
 
@@ -173,6 +183,7 @@ public class DebugVisualizer : BaseUnityPlugin
     private void RelationshipTracker_ctor(On.RelationshipTracker.orig_ctor orig, RelationshipTracker self, ArtificialIntelligence AI, Tracker tracker)
     {
         orig.Invoke(self, AI, tracker);
+        listOfRelationshipTrackers.RemoveAll(r => Outlived(r.AI, AI));
         listOfRelationshipTrackers.Add(self);
     }
 
@@ -202,6 +213,7 @@ public class DebugVisualizer : BaseUnityPlugin
     private void UtilityComparer_ctor(On.UtilityComparer.orig_ctor orig, UtilityComparer self, ArtificialIntelligence AI)
     {
         orig.Invoke(self, AI);
+        listOfUtilityComparers.RemoveAll(u => Outlived(u.AI, AI));
         listOfUtilityComparers.Add(self);
     }
 

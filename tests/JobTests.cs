@@ -55,6 +55,11 @@ public class JobTests
         Assert.Equal(4, Host.plugin.listOfUtilityComparers.Count);
         Assert.NotNull(IL.DebugPerTileVisualizer.UpdateTileBody.Patched);
         Assert.NotNull(IL.UtilityVisualizer.ctorBody.Patched);
+
+        // A later game's modules replace the earlier game's in the lists.
+        var later = new Host();
+        Assert.All(Host.plugin.listOfTrackers.Select(t => t.AI).Concat(Host.plugin.listOfRelationshipTrackers.Select(r => r.AI)).Concat(Host.plugin.listOfUtilityComparers.Select(u => u.AI)), ai => Assert.Same(later.game, ai.creature.world.game));
+        Assert.Equal(4, Host.plugin.listOfTrackers.Count);
     }
 
     [Fact]
