@@ -253,18 +253,17 @@ public class DebugVisualizer : BaseUnityPlugin
 
     private void UtilityVisualizer_ctor(On.UtilityVisualizer.orig_ctor orig, UtilityVisualizer self, UtilityComparer uc)
     {
-        UtilityComparer cleanedUC = uc;
         // The loop iterates a copy, because removing from uTrackers while enumerating it directly
         // would throw. Trackers without a module are removed before the original constructor reads
         // them.
-        foreach (UtilityTracker utility in cleanedUC.uTrackers.ToList())
+        foreach (UtilityTracker utility in uc.uTrackers.ToList())
         {
             if (utility.module == null)
             {
-                cleanedUC.uTrackers.RemoveAt(cleanedUC.uTrackers.IndexOf(utility));
+                uc.uTrackers.RemoveAt(uc.uTrackers.IndexOf(utility));
             }
         }
-        orig.Invoke(self, cleanedUC);
+        orig.Invoke(self, uc);
     }
 
     private void ClearAllSprites(Creature exceptCrit)
