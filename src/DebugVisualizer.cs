@@ -421,22 +421,22 @@ public class DebugVisualizer : BaseUnityPlugin
                 {
                     keyBlock[0] = true;
                     mode = !mode;
-                    Creature condemCrit = null;
+                    Creature selectedCrit = null;
                     // Steps back one so NextCritCheck, which advances first, re-selects the
-                    // current creature when possible. condemCrit keeps that creature's sprites
+                    // current creature when possible. selectedCrit keeps that creature's sprites
                     // while every other creature's are cleared.
                     creaturenum--;
                     if (NextCritCheck(self, null))
                     {
-                        condemCrit = self.physicalObjects[layernum][creaturenum] as Creature;
+                        selectedCrit = self.physicalObjects[layernum][creaturenum] as Creature;
                     }
                     else
                     {
                         creaturenum++;
                     }
-                    ClearAllSprites(condemCrit);
-                    // condemCrit is null when the room has no AI creature to select.
-                    Debug.Log("[DebugVisualizer] - New mode: " + (mode ? "all" : "specific; selected creature:" + layernum.ToString() + ">" + creaturenum.ToString() + " (" + (condemCrit?.Template.name ?? "none") + ")"));
+                    ClearAllSprites(selectedCrit);
+                    // selectedCrit is null when the room has no AI creature to select.
+                    Debug.Log("[DebugVisualizer] - New mode: " + (mode ? "all" : "specific; selected creature:" + layernum.ToString() + ">" + creaturenum.ToString() + " (" + (selectedCrit?.Template.name ?? "none") + ")"));
                 }
             }
             else if (keyBlock[0])
@@ -593,8 +593,8 @@ public class DebugVisualizer : BaseUnityPlugin
         // room.
         if (critCount > 0)
         {
-            int prev1 = layernum;
-            int prev2 = creaturenum;
+            int prevLayernum = layernum;
+            int prevCreaturenum = creaturenum;
             do
             {
                 creaturenum += 1;
@@ -609,7 +609,7 @@ public class DebugVisualizer : BaseUnityPlugin
                 }
             }
             while (!((creaturenum < room.game.cameras[0].room.physicalObjects[layernum].Count && room.game.cameras[0].room.physicalObjects[layernum][creaturenum] is Creature && (room.game.cameras[0].room.physicalObjects[layernum][creaturenum] as Creature).abstractCreature.abstractAI != null && (room.game.cameras[0].room.physicalObjects[layernum][creaturenum] as Creature).abstractCreature.abstractAI.RealAI != null && (spec == null || room.game.cameras[0].room.physicalObjects[layernum][creaturenum] == spec))));
-            Debug.Log("[DebugVisualizer] - Visualizer switched from " + prev1 + ">" + prev2 + " to " + layernum.ToString() + ">" + creaturenum.ToString() + " (" + (room.game.cameras[0].room.physicalObjects[layernum][creaturenum] as Creature).Template.name + ")");
+            Debug.Log("[DebugVisualizer] - Visualizer switched from " + prevLayernum + ">" + prevCreaturenum + " to " + layernum.ToString() + ">" + creaturenum.ToString() + " (" + (room.game.cameras[0].room.physicalObjects[layernum][creaturenum] as Creature).Template.name + ")");
 
             lastcreaturenum = layernum.ToString() + ">" + creaturenum.ToString();
             lastSelectedCrit = room.game.cameras[0].room.physicalObjects[layernum][creaturenum];
