@@ -1,15 +1,10 @@
 using BepInEx;
 using System.Collections.Generic;
 using UnityEngine;
-using On;
-using System.Security.Permissions;
-using System.Security;
 using System;
 using static DebugTrackerVisualizer;
 using static UtilityComparer;
 using System.Linq;
-using static DebugVisualizer.DebugVisualizer;
-using static System.Net.Mime.MediaTypeNames;
 using Mono.Cecil.Cil;
 using MonoMod.Cil;
 
