@@ -265,21 +265,21 @@ public class DebugVisualizer : BaseUnityPlugin
     {
         foreach (Tracker t in listOfTrackers)
         {
-            if (t != null && (exceptCrit == null || !(t.AI.creature.realizedCreature == exceptCrit)))
+            if (t != null && (exceptCrit == null || t.AI.creature.realizedCreature != exceptCrit))
             {
                 Tracker_ClearSprites(t);
             }
         }
         foreach (RelationshipTracker r in listOfRelationshipTrackers)
         {
-            if (r != null && (exceptCrit == null || !(r.AI.creature.realizedCreature == exceptCrit)))
+            if (r != null && (exceptCrit == null || r.AI.creature.realizedCreature != exceptCrit))
             {
                 RelationshipTracker_ClearSprites(r);
             }
         }
         foreach (UtilityComparer u in listOfUtilityComparers)
         {
-            if (u != null && (exceptCrit == null || !(u.AI.creature.realizedCreature == exceptCrit)))
+            if (u != null && (exceptCrit == null || u.AI.creature.realizedCreature != exceptCrit))
             {
                 UtilityComparer_ClearSprites(u);
             }
@@ -593,17 +593,17 @@ public class DebugVisualizer : BaseUnityPlugin
             do
             {
                 creaturenum += 1;
-                if (!(creaturenum < room.game.cameras[0].room.physicalObjects[layernum].Count))
+                if (creaturenum >= room.game.cameras[0].room.physicalObjects[layernum].Count)
                 {
                     creaturenum = 0;
                     layernum += 1;
-                    if (!(layernum < room.game.cameras[0].room.physicalObjects.Length))
+                    if (layernum >= room.game.cameras[0].room.physicalObjects.Length)
                     {
                         layernum = 0;
                     }
                 }
             }
-            while (!((creaturenum < room.game.cameras[0].room.physicalObjects[layernum].Count && room.game.cameras[0].room.physicalObjects[layernum][creaturenum] is Creature && (room.game.cameras[0].room.physicalObjects[layernum][creaturenum] as Creature).abstractCreature.abstractAI != null && (room.game.cameras[0].room.physicalObjects[layernum][creaturenum] as Creature).abstractCreature.abstractAI.RealAI != null && (spec == null || room.game.cameras[0].room.physicalObjects[layernum][creaturenum] == spec))));
+            while (!(creaturenum < room.game.cameras[0].room.physicalObjects[layernum].Count && room.game.cameras[0].room.physicalObjects[layernum][creaturenum] is Creature && (room.game.cameras[0].room.physicalObjects[layernum][creaturenum] as Creature).abstractCreature.abstractAI != null && (room.game.cameras[0].room.physicalObjects[layernum][creaturenum] as Creature).abstractCreature.abstractAI.RealAI != null && (spec == null || room.game.cameras[0].room.physicalObjects[layernum][creaturenum] == spec)));
             Debug.Log("[DebugVisualizer] - Visualizer switched from " + prevLayernum + ">" + prevCreaturenum + " to " + layernum.ToString() + ">" + creaturenum.ToString() + " (" + (room.game.cameras[0].room.physicalObjects[layernum][creaturenum] as Creature).Template.name + ")");
 
             lastcreaturenum = layernum.ToString() + ">" + creaturenum.ToString();
@@ -718,7 +718,7 @@ public class DebugVisualizer : BaseUnityPlugin
         {
             // Random colors are appended until index i exists. The shared static list therefore
             // only grows, and a color stays the same once it has been assigned.
-            while (!(i < newUtilityColorList.Count))
+            while (i >= newUtilityColorList.Count)
             {
                 newUtilityColorList.Add(new Color(UnityEngine.Random.value, UnityEngine.Random.value, UnityEngine.Random.value));
             }
